@@ -135,11 +135,11 @@ internal class BookOfVengeance : MonoBehaviour
         item.name = PrefabName;
         item.itemName = DisplayName;
         item.itemNameLocalized = null;
-        if (!Plugin.VengeanceEnabled.Value) item.maxAmountInShop = 0;
+        item.maxAmountInShop = 1;
         item.description = "Every wound you take while you carry it makes you stronger. It forgets them by the next level.";
         item.itemType = SemiFunc.itemType.tool;
         item.itemVolume = SemiFunc.itemVolume.small;
-        item.maxAmountInShop = 1;
+        if (!Plugin.VengeanceEnabled.Value) item.maxAmountInShop = 0;
 
         // Priced from the strength upgrade, with a fallback if it cannot be found.
         Value from = Resources.Load<GameObject>("Items/Item Upgrade Player Grab Strength")

@@ -572,9 +572,9 @@ internal class Caduceus : MonoBehaviour
         item.name = PrefabName;
         item.itemName = DisplayName;
         item.itemNameLocalized = null;
-        if (!Plugin.CaduceusEnabled.Value) item.maxAmountInShop = 0;
-        item.description = "A gold tube of black fluid. Take hold of it and the fluid becomes a weapon, never the same one twice in a row on purpose.";
         item.maxAmountInShop = 1;
+        item.description = "A gold tube of black fluid. Take hold of it and the fluid becomes a weapon, never the same one twice in a row on purpose.";
+        if (!Plugin.CaduceusEnabled.Value) item.maxAmountInShop = 0;
         Value val = UnityEngine.Object.Instantiate(template.value);
         val.name = "Value - Caduceus";
         // Both price bounds are the whip's times the slider; for example, a slider of 1.5 makes

@@ -276,7 +276,7 @@ internal static class Loot
 
     /// Sets the vanilla mass, durability and sound presets by name; a name that
     /// is null or not found leaves that preset as it is.
-    internal static void Feel(GameObject go, string mass, string durability, string sound)
+    internal static void Feel(GameObject go, string mass = null, string strength = null, string sound = null)
     {
         var v = go.GetComponent<ValuableObject>();
         if (!v) return;
@@ -298,7 +298,7 @@ internal static class Loot
         // A null name or a missing key leaves the current preset in place.
         if (mass != null && presets.TryGetValue("PhysAttribute " + mass, out var m) && m is PhysAttribute)
             v.physAttributePreset = (PhysAttribute)m;
-        if (durability != null && presets.TryGetValue("Durability " + durability, out var d2) && d2 is Durability)
+        if (strength != null && presets.TryGetValue("Durability " + strength, out var d2) && d2 is Durability)
             v.durabilityPreset = (Durability)d2;
         if (sound != null && presets.TryGetValue("PhysAudio " + sound, out var a2) && a2 is PhysAudio)
             v.audioPreset = (PhysAudio)a2;
@@ -389,7 +389,7 @@ internal class NameTag : MonoBehaviour
     /// <summary>
     /// Set by SetValue when it adds the tag.
     /// </summary>
-    internal string Label;
+    [SerializeField] internal string Label;
     private PhysGrabObject grab;
     private bool ownPrompt;
 
