@@ -22,6 +22,7 @@ public static class StandIn
         Items.items.Clear();
         Valuables.valuables.Clear();
         BepInEx.Logging.ManualLogSource.Errors.Clear();
+        GamePrefabs.missing.Clear();
         SemiFunc.held.Clear();
         SemiFunc.down.Clear();
         PlayerAvatar.instance = null;
@@ -42,6 +43,12 @@ public static class StandIn
     {
         for (float t = 0f; t < seconds - 1e-4f; t += 1f / 60) Frame();
     }
+
+    /// Reseeds UnityEngine.Random, so the draws that follow repeat.
+    public static void Seed(int seed) => UnityEngine.Random.rng = new System.Random(seed);
+
+    /// The game has no prefab at this path (until the next Reset), as if an update had removed it.
+    public static void Missing(string path) => GamePrefabs.missing.Add(path);
 
     /// Down (and held) for the next frame only.
     public static void Press(InputKey key) => SemiFunc.down.Add(key);

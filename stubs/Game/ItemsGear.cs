@@ -14,10 +14,19 @@ public class Item : ScriptableObject
     public SemiFunc.itemVolume itemVolume;
 }
 
+/// The host names each spawned copy "item asset name/n" unless its spawner gave it a name already
+/// (as the game does for an item carried over from the last level).
 public class ItemAttributes : MonoBehaviour
 {
     public Item item;
     public string instanceName;
+    static int spawned;
+
+    void Start()
+    {
+        if (string.IsNullOrEmpty(instanceName) && item && SemiFunc.IsMasterClientOrSingleplayer())
+            instanceName = item.name + "/" + ++spawned;
+    }
 }
 
 /// An item that can sit in a player's inventory. Equip/Unequip are called by the inventory.

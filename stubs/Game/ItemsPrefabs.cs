@@ -25,8 +25,11 @@ public static class GamePrefabs
 
     public static IEnumerable<string> Paths => make.Keys;
 
+    /// Paths the game lacks for now (as after an update); StandIn.Missing fills it, Reset clears it.
+    internal static readonly HashSet<string> missing = new();
+
     /// A new dormant copy of the prefab at path, or null when the game has none there.
-    public static Object Build(string path) => make.TryGetValue(path, out Func<GameObject> f) ? f() : null;
+    public static Object Build(string path) => !missing.Contains(path) && make.TryGetValue(path, out Func<GameObject> f) ? f() : null;
 
     static GameObject Root()
     {

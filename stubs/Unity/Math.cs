@@ -211,7 +211,7 @@ public static class ColorUtility
 
 public static class Random
 {
-    static readonly System.Random rng = new();
+    internal static System.Random rng = new(); // StandIn.Seed reseeds it
     public static float value => (float)rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
