@@ -64,14 +64,13 @@ internal class SurgeryTerminal : MonoBehaviour
 
     /// <summary>
     /// Plays the MenuManager sound that pick chooses, at the camera; a missing manager or sound
-    /// plays nothing, and any failure is swallowed so the caller carries on.
+    /// plays nothing.
     /// </summary>
     internal static void Sound(Func<MenuManager, Sound> pick, float volume)
     {
         if (!MenuManager.instance) return;
         Vector3 at = Camera.main ? Camera.main.transform.position : Vector3.zero;
-        try { pick(MenuManager.instance)?.Play(at, volume, 1f, 1f, 1f); }
-        catch (Exception) { }
+        pick(MenuManager.instance)?.Play(at, volume, 1f, 1f, 1f);
     }
 
     private void Update()

@@ -117,6 +117,8 @@ public class CaduceusTests
         wall.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.1f, 0.3f);
         StandIn.Grab(me, x);
         StandIn.Run(1.5f);
+        // The whip needs no room: let go and take hold again until a solid form waits.
+        while (Form() == Whip) { StandIn.Release(); StandIn.Run(0.3f); StandIn.Grab(me, x); StandIn.Run(1.5f); }
         AssertTube();
         Object.Destroy(wall);
         StandIn.Run(0.6f);
@@ -133,7 +135,7 @@ public class CaduceusTests
         {
             int f = GrabForm();
             bool thrusts = f == Lance || f == Rapier || f == Stiletto;
-            int dmg = f < Whip ? Mathf.RoundToInt(40 * Caduceus.Defaults[f, 0]) : 40;
+            int dmg = f < Whip ? Mathf.RoundToInt(40 * Caduceus.Defaults[f, 0]) : hurt.enemyDamage;
             if (f == Lance ? !lance : thrusts ? !rapier : !other)
             {
                 Vector3 v = rb.velocity;

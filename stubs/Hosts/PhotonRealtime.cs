@@ -8,7 +8,6 @@ public class Player
 {
     public int ActorNumber { get; internal set; }
     public string NickName;
-    public bool IsLocal => this == PhotonNetwork.LocalPlayer;
     public bool IsMasterClient => this == PhotonNetwork.MasterClient;
     internal Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
 }

@@ -239,8 +239,6 @@ public class Transform : Component, IEnumerable
     public Vector3 right => rotation * Vector3.right;
     public Transform parent { get => par; set => SetParent(value, true); }
     public Transform root => par ? par.root : this;
-    public int childCount => kids.Count;
-    public Transform GetChild(int index) => kids[index];
     public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
 
     public Vector3 TransformPoint(Vector3 p) { p = lr * Vector3.Scale(ls, p) + lp; return par ? par.TransformPoint(p) : p; }
