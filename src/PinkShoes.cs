@@ -1148,6 +1148,11 @@ namespace LimbusCompanyItems
             {
                 if (e)
                 {
+                    // The ribbon's mesh is made anew for each wear, so it goes with its object.
+                    if (e.name == "Pink Shoes Ribbon")
+                    {
+                        Object.Destroy(e.GetComponent<MeshFilter>().sharedMesh);
+                    }
                     Object.Destroy(e);
                 }
             }
