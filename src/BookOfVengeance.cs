@@ -176,7 +176,7 @@ internal class BookOfVengeance : MonoBehaviour
         if (notValuable) notValuable.hasHealth = false;
         if (!All.Contains(this)) All.Add(this);
         // The first book to start creates the shared Ticker; later calls do nothing.
-        BookOfVengeance.Ticker.Ensure();
+        Ticker.Ensure();
     }
 
     private void OnDestroy() => All.Remove(this);
@@ -214,7 +214,7 @@ internal class BookOfVengeance : MonoBehaviour
         stacks.TryGetValue(id, out int now);
         // The host's cap, never below zero, so a cap of 0 gives no stacks. With a cap of 5 and 5
         // stacks already counted, further wounds change nothing.
-        int cap = Mathf.Max(0, (int)HostSettings.VengeanceCap);
+        int cap = Mathf.Max(0, HostSettings.VengeanceCap);
         if (now >= cap) return;
         ++now;
         // In multiplayer the new count goes through the RPC to every client, this one included,
@@ -233,7 +233,7 @@ internal class BookOfVengeance : MonoBehaviour
         // owner is unknown. Unknown view IDs are ignored.
         if (!who || (info.Sender != null && who.Owner != null && info.Sender != who.Owner)) return;
         // Each receiver clamps the count again against its own HostSettings value.
-        stacks[playerViewId] = Mathf.Clamp(n, 0, Mathf.Max(0, (int)HostSettings.VengeanceCap));
+        stacks[playerViewId] = Mathf.Clamp(n, 0, Mathf.Max(0, HostSettings.VengeanceCap));
     }
 
     // ------------------------------------------------------------------------------------------

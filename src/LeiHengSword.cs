@@ -117,7 +117,7 @@ internal class LeiHengSword : MonoBehaviour
         // and with the fallback point (0, -0.41, 0) the offset is (0, 0.0268, -0.0264).
         meshOffset = pos - Turn * (GripInMesh * Size);
 
-        var pieces = new[] { (steel, wound), (jam, (Material)dull) };
+        var pieces = new[] { (steel, wound), (jam, dull) };
         foreach (var (t, mat) in pieces)
             if (t)
             {
@@ -307,7 +307,7 @@ internal class LeiHengSword : MonoBehaviour
         var shake = GameDirector.instance ? GameDirector.instance.CameraImpact : null;
         if (shake) shake.ShakeDistance(3f, 2f, 10f, transform.position, 0.25f);
         foreach (Vector3 chamber in ChamberTops)
-            LeiHengSword.Shot.Fire(transform, ToItem(chamber), Turn *Vector3.up);
+            Shot.Fire(transform, ToItem(chamber), Turn * Vector3.up);
         if (!IsHost) return;
         pushSteps = PushSteps;
         // The damage window is the same 0.6 s passed to ForceSwing below.

@@ -6,6 +6,7 @@
  * of live effigies. A single persistent ticker checks each frame whether the local player holds
  * one, and adds or removes a sprint bonus to match.
  */
+using System.Collections.Generic;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
@@ -65,8 +66,7 @@ internal class GoldenUrn : MonoBehaviour
     /// Valuables already raised. The set persists across haul checks so repeat checks never
     /// compound the boost, and destroyed entries are pruned each time.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<ValuableObject> boosted
-        = new System.Collections.Generic.HashSet<ValuableObject>();
+    private static readonly HashSet<ValuableObject> boosted = new HashSet<ValuableObject>();
 
     // The whole haul is worth more. We raise each value we counted, once.
     [HarmonyPatch(typeof(RoundDirector), "HaulCheck")]
@@ -108,8 +108,7 @@ internal class GoldenUrn : MonoBehaviour
 
 internal class AncientEffigy : MonoBehaviour
 {
-    private static readonly System.Collections.Generic.List<AncientEffigy> All
-        = new System.Collections.Generic.List<AncientEffigy>();
+    private static readonly List<AncientEffigy> All = new List<AncientEffigy>();
 
     /// <summary>
     /// One hidden object that survives scene loads and does the per-frame sprint bookkeeping for

@@ -105,11 +105,8 @@ namespace LimbusCompanyItems
             // A plain pink material for the ribbon worn round the body. It has its own
             // material rather than the shoes' one, and it is opaque.
             var band = new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "pinkshoes_ribbon", filterMode = FilterMode.Point };
-            // ribbon and band are the same one-pixel texture, so the colour set here is what band
-            // carries into the material.
-            var ribbon = band;
-            ribbon.SetPixel(0, 0, new Color(1f, 0.45f, 0.75f));
-            ribbon.Apply();
+            band.SetPixel(0, 0, new Color(1f, 0.45f, 0.75f));
+            band.Apply();
             ribbonMaterial = Assets.MakeMaterial(source, "Pink Shoes Ribbon", band, 0.6f);
             if (ribbonMaterial.HasProperty("_FresnelAmount"))
             {

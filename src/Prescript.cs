@@ -161,7 +161,7 @@ internal class Prescript : MonoBehaviour
             scans[typeof(T)] = s;
         }
         // a destroyed object kept from an earlier scan reads as null to Unity: leave it out
-        return Array.FindAll((T[])s.all, (T o) => (bool)o);
+        return Array.FindAll((T[])s.all, o => o);
     }
 
     // every beeper there is
