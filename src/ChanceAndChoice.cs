@@ -48,7 +48,7 @@ internal class ChanceAndChoice : MonoBehaviour
 
     internal static void BuildAndRegister()
     {
-        GameObject go = Loot.CloneValuable(new[] { "Valuables/02 Small/Valuable Museum Car", Loot.Small[0] },
+        GameObject go = Loot.CloneValuable(new[] { Loot.SolidSmall, Loot.Small[0] },
             LootName, out Material baseMat, out BoxCollider col);
 
         GameObject model = new GameObject("Chance Model") { layer = go.layer };

@@ -73,7 +73,7 @@ internal class Prescript : MonoBehaviour
     {
         // how it sits in your hand comes from a valuable that sits in a hand right
         var go = Loot.CloneValuable(
-            new[] { "Valuables/02 Small/Valuable Museum Car", Loot.Small[0] },
+            new[] { Loot.SolidSmall, Loot.Small[0] },
             LootName, out var pack, out var shaped);
 
         // a model child, so the physics collider and the mesh can be scaled apart

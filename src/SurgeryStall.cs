@@ -86,7 +86,7 @@ namespace LimbusCompanyItems {
         /// given here, so renaming any of them leaves that piece unwired.
         /// </summary>
         internal static void BuildAndRegister() {
-            GameObject root = Loot.CloneValuable(new string[] { "Valuables/04 Big/Valuable Manor Television", "Valuables/04 Big/Valuable Museum Boombox" }, LootName, out Material baseMat, out BoxCollider box);
+            GameObject root = Loot.CloneValuable(Loot.Big, LootName, out Material baseMat, out BoxCollider box);
             Loot.Mass(root, 6f);
             GameObject model = new GameObject("Stall Model") { layer = root.layer };
             model.transform.SetParent(root.transform, false);
