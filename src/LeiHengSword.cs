@@ -39,9 +39,6 @@ internal class LeiHengSword : MonoBehaviour
 
     // Where on the mesh a hand meets the grip (toward the pommel, z negative).
     private static readonly Vector3 GripInMesh = new Vector3(0f, -0.022f, -0.364f);
-    /// <summary>
-    /// The same value is reused below as the sparks' gravity and the smoke's top speed.
-    /// </summary>
     private const float Size = 1.2f;    // in-hand scale of the mesh; the game's sword is 1.0
 
     // Chamber tops in mesh metres, hand end first: where the shots and their flashes come from.
@@ -378,8 +375,8 @@ internal class LeiHengSword : MonoBehaviour
             movable.transform.SetPositionAndRotation(sword.TransformPoint(local), Quaternion.LookRotation(sword.TransformDirection(upLocal)));
             if (!flash) { flash = Fx.Mat("leiheng_flash"); spark = Fx.Mat("leiheng_spark"); smoke = Smoke(); }
             Burst(movable.transform, "Flash", flash, 1, 0.07f, new Vector2(0.12f, 0.2f), 0f, 0f, 0f, ParticleSystemRenderMode.Billboard, Color.white);
-            Burst(movable.transform, "Sparks", spark, 14, 0.35f, new Vector2(0.012f, 0.02f), 5f, 10f, 22f, ParticleSystemRenderMode.Stretch, new Color(1f, 0.8f, 0.45f), gravity: Size);
-            Burst(movable.transform, "Smoke", smoke, 5, 1.4f, new Vector2(0.06f, 0.12f), 0.4f, Size, 15f, ParticleSystemRenderMode.Billboard, new Color(0.75f, 0.72f, 0.7f, 0.7f), 3f, -0.05f);
+            Burst(movable.transform, "Sparks", spark, 14, 0.35f, new Vector2(0.012f, 0.02f), 5f, 10f, 22f, ParticleSystemRenderMode.Stretch, new Color(1f, 0.8f, 0.45f), gravity: 1.2f);
+            Burst(movable.transform, "Smoke", smoke, 5, 1.4f, new Vector2(0.06f, 0.12f), 0.4f, 1.2f, 15f, ParticleSystemRenderMode.Billboard, new Color(0.75f, 0.72f, 0.7f, 0.7f), 3f, -0.05f);
             var light = movable.AddComponent<Light>();
             light.type = LightType.Point; light.color = new Color(1f, 0.65f, 0.3f); light.range = 2.5f;
             light.intensity = 3f; light.shadows = LightShadows.None;

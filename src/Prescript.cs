@@ -103,7 +103,7 @@ internal class Prescript : MonoBehaviour
         foreach (var emissive in new[] { "_EmissionTexture", "_EmissionMap" })
             if (mirror.HasProperty(emissive)) mirror.SetTexture(emissive, lit);
         // an emission colour and the keyword, or the emission texture is not used at all
-        if (mirror.HasProperty("_EmissionColor")) mirror.SetColor("_EmissionColor", Color.white * Win);
+        if (mirror.HasProperty("_EmissionColor")) mirror.SetColor("_EmissionColor", Color.white * 1.4f);
         mirror.EnableKeyword("_EMISSION");
         screen.AddComponent<MeshRenderer>().sharedMaterial = mirror;
 
@@ -293,9 +293,8 @@ internal class Prescript : MonoBehaviour
             Send(serialHost, k, x, y);
             return;
         }
-        // Near is reused here as a wait in seconds, so after 40 failed draws the next attempt
-        // comes 10 seconds later.
-        nextAt = Time.time + Near; // nothing fit right now: try again shortly
+        // After 40 failed draws the next attempt comes 10 seconds later.
+        nextAt = Time.time + 10f; // nothing fit right now: try again shortly
     }
 
     /// <summary>
@@ -1052,10 +1051,10 @@ internal class Prescript : MonoBehaviour
         switch (kind)
         {
             case K.CrouchStill:
-                // Any frame away, standing, or moving resets the count. Ten seconds, the value of
-                // Near, must pass unbroken.
+                // Any frame away, standing, or moving resets the count. Ten seconds must pass
+                // unbroken.
                 since = near && (pa.isCrouching || pa.isCrawling) && !pa.isMoving ? since + dt : 0f;
-                if (since >= Near) Met();
+                if (since >= 10f) Met();
                 break;
             case K.Crawl:
                 since = near && pa.isCrawling ? since + dt : 0f;
@@ -1287,8 +1286,7 @@ internal class Prescript : MonoBehaviour
         switch (k)
         {
             case K.Jump: return "Jump once.";
-            // Near is cast to int for the text, so this task and the throw task both read 10.
-            case K.CrouchStill: return $"Crouch for {(int)Near} seconds without moving.";
+            case K.CrouchStill: return "Crouch for 10 seconds without moving.";
             case K.Crawl: return "Crawl for 5 seconds.";
             case K.OutOfStamina: return "Sprint until you are out of stamina.";
             case K.StandStill: return "Stand still for 30 seconds.";
