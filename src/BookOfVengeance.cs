@@ -74,20 +74,20 @@ internal class BookOfVengeance : MonoBehaviour
 
         // The health pack's material becomes the base for the book's material. It is read before
         // that component is destroyed, and otherwise the first MeshRenderer's material is used.
-        Material safeMat = null;
-        ItemHealthPack healthPackCheck = prefab.GetComponent<ItemHealthPack>();
-        if (healthPackCheck)
+        Material baseMat = null;
+        ItemHealthPack healthPackScript = prefab.GetComponent<ItemHealthPack>();
+        if (healthPackScript)
         {
-            if (healthPackCheck.mesh) safeMat = healthPackCheck.mesh.sharedMaterial;
-            if (healthPackCheck.propLight && healthPackCheck.propLight.lightComponent)
-                healthPackCheck.propLight.lightComponent.enabled = false;
+            if (healthPackScript.mesh) baseMat = healthPackScript.mesh.sharedMaterial;
+            if (healthPackScript.propLight && healthPackScript.propLight.lightComponent)
+                healthPackScript.propLight.lightComponent.enabled = false;
             // DestroyImmediate rather than Destroy, because Destroy waits for the end of the frame
             // and the prefab is registered before then.
-            UnityEngine.Object.DestroyImmediate(healthPackCheck);
+            UnityEngine.Object.DestroyImmediate(healthPackScript);
         }
         foreach (Renderer r in prefab.GetComponentsInChildren<Renderer>(true))
         {
-            if (safeMat == null && r is MeshRenderer) safeMat = r.sharedMaterial;
+            if (baseMat == null && r is MeshRenderer) baseMat = r.sharedMaterial;
             // The health pack's own renderers stay on the object but are hidden, so only the new
             // model below draws the book.
             r.enabled = false;
@@ -111,7 +111,7 @@ internal class BookOfVengeance : MonoBehaviour
         model.transform.localPosition = new Vector3(0f, -mesh.bounds.size.y / 2f, 0f);
         model.AddComponent<MeshFilter>().sharedMesh = mesh;
         model.AddComponent<MeshRenderer>().sharedMaterial =
-            Assets.MakeMaterial(safeMat, DisplayName, Assets.LoadTexture("bookofvengeance_albedo"), smoothness: 0.3f);
+            Assets.MakeMaterial(baseMat, DisplayName, Assets.LoadTexture("bookofvengeance_albedo"), smoothness: 0.3f);
 
         // The box collider is fitted to the model's bounds.
         Bounds bounds = mesh.bounds;
@@ -271,22 +271,22 @@ internal class BookOfVengeance : MonoBehaviour
             All.RemoveAll(b => !b);
 
             // What the count is worth right now, for everyone carrying a book.
-            Dictionary<PhysGrabber, float> hereby = new Dictionary<PhysGrabber, float>();
+            Dictionary<PhysGrabber, float> due = new Dictionary<PhysGrabber, float>();
             foreach (BookOfVengeance book in All)
             {
                 PlayerAvatar owner = book.Owner;
                 // Each grabber is counted once even if its owner holds two books, so two books do
                 // not double the bonus.
-                if (!owner || owner.deadSet || !owner.physGrabber || hereby.ContainsKey(owner.physGrabber)) continue;
+                if (!owner || owner.deadSet || !owner.physGrabber || due.ContainsKey(owner.physGrabber)) continue;
                 stacks.TryGetValue(owner.photonView.ViewID, out int n);
-                hereby[owner.physGrabber] = n * PerStack;
+                due[owner.physGrabber] = n * PerStack;
             }
 
             // What was given before is moved by the difference to what is due now, so the bonus
             // never compounds on itself.
             foreach (KeyValuePair<PhysGrabber, float> p in new List<KeyValuePair<PhysGrabber, float>>(given))
             {
-                hereby.TryGetValue(p.Key, out float now);
+                due.TryGetValue(p.Key, out float now);
                 // With 0.4 given before and 3 stacks due now (0.6), grabStrength rises by 0.2 and
                 // 0.6 is recorded. When the book is dropped, now is 0, so the 0.4 is taken back
                 // off and the entry is removed.
@@ -296,7 +296,7 @@ internal class BookOfVengeance : MonoBehaviour
                 if (!p.Key || now == 0f) given.Remove(p.Key);
                 else given[p.Key] = now;
             }
-            foreach (KeyValuePair<PhysGrabber, float> p in hereby)
+            foreach (KeyValuePair<PhysGrabber, float> p in due)
                 if (!given.ContainsKey(p.Key) && p.Value != 0f)
                 {
                     p.Key.grabStrength += p.Value;

@@ -481,13 +481,13 @@ internal class Caduceus : MonoBehaviour
         for (int i = 0; i < Forms.Length; i++) formSounds[i] = i == Whip ? ours : i == Hammer ? theirsHammer : i == Spork ? theirsSpork : theirsSword;
 
         // The sword's hurt collider settings on the whip's own hurt collider, switched on and unrotated.
-        Transform hurtT2 = c.transform.Find("Hurt Collider Rotation/Hurt Collider");
+        Transform whipHurt = c.transform.Find("Hurt Collider Rotation/Hurt Collider");
         Transform swordHurt = swordP.transform.Find("Hurt Collider Rotation/Hurt Collider");
-        if (!hurtT2 || !swordHurt) throw new Exception("No hurt collider on the whip or the sword.");
-        Apply(hurtT2.GetComponent<HurtCollider>(), Values(swordHurt.GetComponent<HurtCollider>()));
-        hurtT2.parent.gameObject.SetActive(true); hurtT2.gameObject.SetActive(true);
+        if (!whipHurt || !swordHurt) throw new Exception("No hurt collider on the whip or the sword.");
+        Apply(whipHurt.GetComponent<HurtCollider>(), Values(swordHurt.GetComponent<HurtCollider>()));
+        whipHurt.parent.gameObject.SetActive(true); whipHurt.gameObject.SetActive(true);
         // No offset or turn on the parent, so SetForm's sizes line up with the item's own axes.
-        hurtT2.parent.localPosition = Vector3.zero; hurtT2.parent.localRotation = Quaternion.identity;
+        whipHurt.parent.localPosition = Vector3.zero; whipHurt.parent.localRotation = Quaternion.identity;
         swordHurtLocal = swordHurt.localPosition; swordHurtScale = swordHurt.localScale;
 
         // The whip's healthy and broken meshes become the tube, in materials made from the sword's.
@@ -495,8 +495,8 @@ internal class Caduceus : MonoBehaviour
         Transform swordT = swordP.transform.Find("Mesh Healthy");
         // Falls back to the whip mesh's material when the sword's cannot be found.
         var swordMat = swordT && swordT.GetComponent<MeshRenderer>() ? swordT.GetComponent<MeshRenderer>().sharedMaterial : (meshT ? meshT.GetComponent<MeshRenderer>().sharedMaterial : null);
-        Material hatMat = Assets.MakeMaterial(swordMat, DisplayName, Assets.LoadPalette("rien_base_albedo"), 0.75f);
-        if (hatMat.HasProperty("_Metallic")) hatMat.SetFloat("_Metallic", 0.3f);
+        Material tubeMat = Assets.MakeMaterial(swordMat, DisplayName, Assets.LoadPalette("rien_base_albedo"), 0.75f);
+        if (tubeMat.HasProperty("_Metallic")) tubeMat.SetFloat("_Metallic", 0.3f);
         // The fluid's material: brightened, with a fresnel rim.
         Material fluid = Assets.MakeMaterial(swordMat, "Caduceus fluid", Assets.LoadPalette("rien_hatchet_albedo"), 0.93f);
         if (fluid.HasProperty("_Metallic")) fluid.SetFloat("_Metallic", 0.15f);
@@ -504,7 +504,7 @@ internal class Caduceus : MonoBehaviour
         if (fluid.HasProperty("_FresnelAmount")) fluid.SetFloat("_FresnelAmount", 0.55f);
         if (fluid.HasProperty("_FresnelColor")) fluid.SetColor("_FresnelColor", new Color(0.32f, 0.38f, 0.55f));
         // A greyed copy of the tube's material for the broken mesh.
-        Material broken = new Material(hatMat); broken.name = "Caduceus (broken)";
+        Material broken = new Material(tubeMat); broken.name = "Caduceus (broken)";
         foreach (string p in new[] { "_BaseColor", "_Color", "_AlbedoColor" }) if (broken.HasProperty(p)) broken.SetColor(p, new Color(0.45f, 0.45f, 0.45f));
 
         Transform gp = c.transform.Find("Force Grab Point");
@@ -513,7 +513,7 @@ internal class Caduceus : MonoBehaviour
         // grab point. With the default grab point at -0.195, meshOffset is (0, -0.09, 0).
         meshOffset = fg - Turn * new Vector3(0, 0, GripInModel);
         Mesh mesh = Assets.LoadMesh("rien_base");
-        foreach (var pr in new[] { new { t = meshT, m = hatMat }, new { t = brokenT, m = broken } })
+        foreach (var pr in new[] { new { t = meshT, m = tubeMat }, new { t = brokenT, m = broken } })
         {
             if (!pr.t) continue;
             pr.t.localPosition = meshOffset; pr.t.localRotation = Turn; pr.t.localScale = Vector3.one;
@@ -589,12 +589,12 @@ internal class Caduceus : MonoBehaviour
         c.AddComponent<Caduceus>();
         if (Items.RegisterItem(c.GetComponent<ItemAttributes>()) == null) throw new Exception("REPOLib refused to register it (see REPOLib errors above).");
 
-        HurtCollider h2 = swordHurt.GetComponent<HurtCollider>();
+        HurtCollider swordHurtCollider = swordHurt.GetComponent<HurtCollider>();
         float bmass = swordP.GetComponent<Rigidbody>() ? swordP.GetComponent<Rigidbody>().mass : 0f;
-        Plugin.Log.LogInfo($"{DisplayName}: {val.valueMin:0}-{val.valueMax:0} (the whip's x{Plugin.CaduceusPrice.Value}). REPO's sword: enemy damage {h2.enemyDamage}, " +
-            $"player damage {h2.playerDamage}, enemy hit force {h2.enemyHitForce}, phys hit force {h2.physHitForce}, mass {bmass}.");
+        Plugin.Log.LogInfo($"{DisplayName}: {val.valueMin:0}-{val.valueMax:0} (the whip's x{Plugin.CaduceusPrice.Value}). REPO's sword: enemy damage {swordHurtCollider.enemyDamage}, " +
+            $"player damage {swordHurtCollider.playerDamage}, enemy hit force {swordHurtCollider.enemyHitForce}, phys hit force {swordHurtCollider.physHitForce}, mass {bmass}.");
         for (int i = 0; i < Whip; i++)
-            Plugin.Log.LogInfo($"  {Forms[i]}: enemy damage {Mathf.RoundToInt(h2.enemyDamage * Plugin.CaduceusDamage[i].Value)}, weight x{Plugin.CaduceusWeight[i].Value}, " +
+            Plugin.Log.LogInfo($"  {Forms[i]}: enemy damage {Mathf.RoundToInt(swordHurtCollider.enemyDamage * Plugin.CaduceusDamage[i].Value)}, weight x{Plugin.CaduceusWeight[i].Value}, " +
                 $"knockback x{Plugin.CaduceusKnockback[i].Value}, reach {formBounds[i].max.y - meshOffset.y:0.00} m past the handle");
 
         // The first prefab found among the paths lends its sounds; none found leaves the sword's.

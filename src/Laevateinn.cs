@@ -151,17 +151,17 @@ internal class Laevateinn : MonoBehaviour
 
         // same world spot the game's weapons are gripped at, the model hangs on this one
         var grabTarget = obj.transform.Find("Force Grab Point");
-        var turned = Assets.LoadMesh("laev_hilt");
+        var hilt = Assets.LoadMesh("laev_hilt");
         // The grab point minus the turned, scaled hilt center, so the hilt center lands on the
         // grip. If the hilt center comes out at (0, 0.1, 0) and the grab point is at (0, -0.41,
         // 0), the offset is (0, -0.51, 0). Without a grab point, the same value is used as the
         // grab point.
         meshOffset = (grabTarget ? grabTarget.localPosition : new Vector3(0f, -0.41f, 0f))
-                   - Turn * (turned.bounds.center * Size);
+                   - Turn * (hilt.bounds.center * Size);
 
         var partParent = new GameObject("Laevateinn Parts").transform;
         partParent.SetParent(obj.transform, false);
-        var boundsCube = new Dictionary<string, Bounds>(); // each mesh, in the shared space everything else uses
+        var pieceBounds = new Dictionary<string, Bounds>(); // each mesh, in the shared space everything else uses
         // Every piece gets the same position, rotation and scale, so meshes modelled in one shared
         // space stay lined up.
         foreach (var p in PartNames)
@@ -181,14 +181,14 @@ internal class Laevateinn : MonoBehaviour
             var m = mesh.bounds; var corners = new Bounds(ToItem(m.center), Vector3.zero);
             for (int i=0;i<8;i++) corners.Encapsulate(ToItem(m.center + Vector3.Scale(m.extents,
                 new Vector3((i&1)==0?-1:1,(i&2)==0?-1:1,(i&4)==0?-1:1))));
-            boundsCube[p] = corners;
+            pieceBounds[p] = corners;
         }
         for (int f = 0; f < 4; f++)
         {
             bool first = true; Bounds box = default;
             // Unites the pieces shown in form f, leaving out the chains. The Hilt shows in every
             // form, so no box stays empty.
-            foreach (var p in PartNames) if (States[p][f] != M.None && p != "Chains") { if (first) { box = boundsCube[p]; first = false; } else box.Encapsulate(boundsCube[p]); }
+            foreach (var p in PartNames) if (States[p][f] != M.None && p != "Chains") { if (first) { box = pieceBounds[p]; first = false; } else box.Encapsulate(pieceBounds[p]); }
             formBounds[f] = box;
         }
 
@@ -196,15 +196,15 @@ internal class Laevateinn : MonoBehaviour
         foreach (var t in new[] { healthyMesh, brokenMesh }) if (t)
             foreach (var r in t.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
 
-        var ll = new GameObject("Laevateinn Light").AddComponent<Light>();
-        ll.transform.SetParent(obj.transform, false);
+        var lamp = new GameObject("Laevateinn Light").AddComponent<Light>();
+        lamp.transform.SetParent(obj.transform, false);
         // Sits at the center of the bare-blade form; it starts at zero intensity, and Update sets
         // its brightness.
-        ll.transform.localPosition = formBounds[3].center;
-        ll.type = LightType.Point; ll.color = new Color(1f, 0.45f, 0.12f);
-        ll.range = 3.5f;
-        ll.intensity = 0f;
-        ll.shadows = LightShadows.None;
+        lamp.transform.localPosition = formBounds[3].center;
+        lamp.type = LightType.Point; lamp.color = new Color(1f, 0.45f, 0.12f);
+        lamp.range = 3.5f;
+        lamp.intensity = 0f;
+        lamp.shadows = LightShadows.None;
 
         // Running Shape on the prefab also records the original hurt collider transform before any
         // copy exists.

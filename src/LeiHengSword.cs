@@ -323,15 +323,15 @@ internal class LeiHengSword : MonoBehaviour
     {
         if (melee)
         {
-            // her is true while the loose window is open; usesForceRotation is switched off for
+            // loose is true while the window is open; usesForceRotation is switched off for
             // that time.
-            bool her = looseUntil > 0f && Time.time < looseUntil;
-            melee.usesForceRotation = !her;
+            bool loose = looseUntil > 0f && Time.time < looseUntil;
+            melee.usesForceRotation = !loose;
             // The weak torque override is applied again on every physics step while the window is
             // open.
-            if (her && grab) grab.OverrideTorqueStrength(0.02f, 0.1f);
+            if (loose && grab) grab.OverrideTorqueStrength(0.02f, 0.1f);
             // Runs once when the window closes; clearing looseUntil stops the log from repeating.
-            if (!her && looseUntil > 0f)
+            if (!loose && looseUntil > 0f)
             {
                 looseUntil = 0f;
                 Plugin.Log.LogDebug("[Tanglecleaver] hold restored");

@@ -48,19 +48,19 @@ internal class LoveScreen : MonoBehaviour
         level = Mathf.MoveTowards(level, want ? 1f : 0f, Time.deltaTime / (want ? 1.2f : 0.8f));
 
         // The intensity setting scales both the vignette and how often hearts spawn.
-        float rainbow = Mathf.Clamp01(Plugin.PinkScreenIntensity.Value);
+        float intensity = Mathf.Clamp01(Plugin.PinkScreenIntensity.Value);
 
         // Pink vignette pulsing at 70 beats a minute, a double beat each.
         if (level > 0f && PostProcessing.Instance)
         {
             // The phase within the beat, from 0 to 1; at 70 beats a minute one beat lasts about
             // 0.86 seconds.
-            float hz = Time.time * 70f / 60f % 1f;
+            float beat = Time.time * 70f / 60f % 1f;
             // Two narrow bumps, one full at phase 0.05 and one at 0.6 height at phase 0.25.
-            float pulse = Mathf.Exp(-Mathf.Pow((hz - 0.05f) / 0.05f, 2f))
-                        + 0.6f * Mathf.Exp(-Mathf.Pow((hz - 0.25f) / 0.05f, 2f));
+            float pulse = Mathf.Exp(-Mathf.Pow((beat - 0.05f) / 0.05f, 2f))
+                        + 0.6f * Mathf.Exp(-Mathf.Pow((beat - 0.25f) / 0.05f, 2f));
             // At full level and intensity the strength swings between 0.35 and about 0.5.
-            float strength = level * rainbow * (0.35f + 0.15f * pulse);
+            float strength = level * intensity * (0.35f + 0.15f * pulse);
             PostProcessing.Instance.VignetteOverride(new Color(1f, 0.35f, 0.65f),
                 strength, 0.55f, 6f, 2f, 0.1f, gameObject, 60);
         }
@@ -69,11 +69,11 @@ internal class LoveScreen : MonoBehaviour
         if (!Attach()) return;
 
         // Spawners
-        if (level > 0.3f && rainbow > 0f)
+        if (level > 0.3f && intensity > 0f)
         {
             // Lower intensity slows the countdown: at 0.5 the 0.18 to 0.4 second gap stretches to
             // 0.36 to 0.8 seconds.
-            spawnIn -= Time.deltaTime * rainbow;
+            spawnIn -= Time.deltaTime * intensity;
             if (spawnIn <= 0f)
             {
                 spawnIn = Random.Range(0.18f, 0.4f);

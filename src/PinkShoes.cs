@@ -285,7 +285,7 @@ namespace LimbusCompanyItems
         /// <summary>
         /// Each tinted renderer with its original materials, which ClearLooks puts back.
         /// </summary>
-        private readonly List<(Renderer renderer, Material[] worn)> tinted = new List<(Renderer, Material[])>();
+        private readonly List<(Renderer renderer, Material[] original)> tinted = new List<(Renderer, Material[])>();
 
         // The controller's sprint and crouch toggles, kept off while the shoes walk the wearer.
         private static readonly AccessTools.FieldRef<PlayerController, bool> ToggleSprint = AccessTools.FieldRefAccess<PlayerController, bool>("toggleSprint");
@@ -307,8 +307,8 @@ namespace LimbusCompanyItems
             grab = GetComponent<PhysGrabObject>();
             view = GetComponent<PhotonView>();
             colliders = GetComponentsInChildren<Collider>(true);
-            var me = transform.Find("Pink Shoes Model");
-            pairRenderers = me ? me.GetComponentsInChildren<Renderer>(true) : new Renderer[0];
+            var model = transform.Find("Pink Shoes Model");
+            pairRenderers = model ? model.GetComponentsInChildren<Renderer>(true) : new Renderer[0];
             if (!All.Contains(this))
             {
                 All.Add(this);
@@ -329,7 +329,7 @@ namespace LimbusCompanyItems
         }
 
         /// <summary>
-        /// Online with a view, PutOnRPC, the case flagged by everyone, goes only to the master
+        /// Online with a view, PutOnRPC, the case flagged by toMaster, goes only to the master
         /// client, and every other RPC goes to all clients, the sender included. Offline the
         /// handler is called directly with default info, whose null Sender passes the master-only
         /// check. Any name other than the two becomes TakeOffRPC, and args[0] must be an int view
@@ -337,10 +337,10 @@ namespace LimbusCompanyItems
         /// </summary>
         private void Send(string rpc, params object[] args)
         {
-            var everyone = rpc == "PutOnRPC";
+            var toMaster = rpc == "PutOnRPC";
             if (GameManager.Multiplayer() && view)
             {
-                view.RPC(rpc, everyone ? RpcTarget.MasterClient : RpcTarget.All, args);
+                view.RPC(rpc, toMaster ? RpcTarget.MasterClient : RpcTarget.All, args);
             }
             else if (rpc == "WearRPC")
             {
@@ -777,7 +777,7 @@ namespace LimbusCompanyItems
             float range = Plugin.PinkCharmRange.Value;
             var from = me.transform.position;
 
-            PlayerAvatar simp = null;
+            PlayerAvatar nearest = null;
             var best = range * range;
             foreach (var p in SemiFunc.PlayerGetList())
             {
@@ -787,7 +787,7 @@ namespace LimbusCompanyItems
                     if (d <= best)
                     {
                         best = d;
-                        simp = p;
+                        nearest = p;
                     }
                 }
             }
@@ -804,9 +804,9 @@ namespace LimbusCompanyItems
             // A chosen player stays the target even out of range, until they stop being alive or a
             // strictly nearer in-range player appears. A player in range always replaces a monster
             // target.
-            if (simp && simp != target && (!target || (simp.transform.position - from).sqrMagnitude < (target.transform.position - from).sqrMagnitude))
+            if (nearest && nearest != target && (!target || (nearest.transform.position - from).sqrMagnitude < (target.transform.position - from).sqrMagnitude))
             {
-                target = simp;
+                target = nearest;
                 enemy = null;
                 pathIn = 0f;
             }
@@ -816,7 +816,7 @@ namespace LimbusCompanyItems
             {
                 // Otherwise the nearest living monster in range.
                 EnemyParent chase = null;
-                var d2 = range * range;
+                var bestEnemy = range * range;
                 foreach (var e in EnemyDirector.instance.enemiesSpawned)
                 {
                     if (!Alive(e))
@@ -824,9 +824,9 @@ namespace LimbusCompanyItems
                         continue;
                     }
                     float d = (Where(e.Enemy) - from).sqrMagnitude;
-                    if (d <= d2)
+                    if (d <= bestEnemy)
                     {
-                        d2 = d;
+                        bestEnemy = d;
                         chase = e;
                     }
                 }
@@ -1157,7 +1157,7 @@ namespace LimbusCompanyItems
             follow.Clear();
             swirls.Clear();
             // Destroy the pink copies and put the original materials back.
-            foreach (var (renderer, worn) in tinted)
+            foreach (var (renderer, original) in tinted)
             {
                 if (renderer)
                 {
@@ -1170,7 +1170,7 @@ namespace LimbusCompanyItems
                             Object.Destroy(m);
                         }
                     }
-                    renderer.sharedMaterials = worn;
+                    renderer.sharedMaterials = original;
                 }
             }
             tinted.Clear();
@@ -1262,7 +1262,7 @@ namespace LimbusCompanyItems
 
             // Across the body: a little to its side, or the middle of the leg if it can be measured.
             var forward = Flat(p.playerAvatarVisuals ? p.playerAvatarVisuals.transform.forward : p.transform.forward);
-            var side3 = Vector3.Cross(Vector3.up, forward); // the wearer's right
+            var right = Vector3.Cross(Vector3.up, forward); // the wearer's right
             // The default margin is 0.07 along the wearer's right for FEET and 0.07 the other way
             // for FOOTLEFT.
             var margin = 0.07f * (rightFoot ? 1f : -1f);
@@ -1274,7 +1274,7 @@ namespace LimbusCompanyItems
                     // Signed distance of each corner along the right side from the avatar's
                     // origin. Example: a span from 0.02 to 0.14 gives mid 0.08, used as the
                     // margin. A span from 0.1 to 0.5 gives 0.3, over 0.2, so the default stays.
-                    var d = Vector3.Dot(x - p.transform.position, side3);
+                    var d = Vector3.Dot(x - p.transform.position, right);
                     front = Mathf.Min(front, d);
                     back = Mathf.Max(back, d);
                 }
@@ -1293,7 +1293,7 @@ namespace LimbusCompanyItems
                 depth = HeelToLeg;
             }
             // The height is the avatar's origin, so the shoe starts on the ground under the leg.
-            var at = p.transform.position + side3 * margin + forward * depth;
+            var at = p.transform.position + right * margin + forward * depth;
 
             var shoe = Shoe(null, side);
             shoe.name = "Pink Shoe (worn) " + type;
@@ -1342,12 +1342,12 @@ namespace LimbusCompanyItems
                 foreach (var m in meshes)
                 {
                     bounds.Encapsulate(m.bounds);
-                    var worn = m.sharedMaterials;
-                    tinted.Add((m, worn));
-                    var colored = new Material[worn.Length];
-                    for (int i = 0; i < worn.Length; i++)
+                    var original = m.sharedMaterials;
+                    tinted.Add((m, original));
+                    var colored = new Material[original.Length];
+                    for (int i = 0; i < original.Length; i++)
                     {
-                        colored[i] = worn[i] ? Tint(worn[i]) : null;
+                        colored[i] = original[i] ? Tint(original[i]) : null;
                     }
                     m.sharedMaterials = colored;
                 }
@@ -1464,7 +1464,7 @@ namespace LimbusCompanyItems
             var high = parent.position.y + 0.2f;
             if (meshes.Count > 0)
             {
-                float fb0 = float.MaxValue, fb1 = float.MinValue, lr0 = float.MaxValue, lr1 = float.MinValue, den0 = float.MaxValue, den1 = float.MinValue;
+                float fb0 = float.MaxValue, fb1 = float.MinValue, lr0 = float.MaxValue, lr1 = float.MinValue, y0 = float.MaxValue, y1 = float.MinValue;
                 foreach (var x in Corners(meshes))
                 {
                     // World corners are projected onto the flat forward and right axes. Since
@@ -1476,14 +1476,14 @@ namespace LimbusCompanyItems
                     fb1 = Mathf.Max(fb1, fb);
                     lr0 = Mathf.Min(lr0, lr);
                     lr1 = Mathf.Max(lr1, lr);
-                    den0 = Mathf.Min(den0, x.y);
-                    den1 = Mathf.Max(den1, x.y);
+                    y0 = Mathf.Min(y0, x.y);
+                    y1 = Mathf.Max(y1, x.y);
                 }
                 centre = fwd * ((fb0 + fb1) / 2f) + right * ((lr0 + lr1) / 2f);
                 rx = (fb1 - fb0) / 2f;
                 rz = (lr1 - lr0) / 2f;
-                low = den0;
-                high = den1;
+                low = y0;
+                high = y1;
             }
 
             var pitch = high - low;
@@ -1531,21 +1531,21 @@ namespace LimbusCompanyItems
                     // A 4% ripple, three bumps per turn.
                     float flare = 1 + 0.04f * Mathf.Sin(a * 3); // a slight ripple in its girth
                     var along = right * Mathf.Cos(a) * rz * flare + fwd * Mathf.Sin(a) * rx * flare;
-                    var clearReach = new Vector3(centre.x, b, centre.z);
+                    var axisPoint = new Vector3(centre.x, b, centre.z);
                     // For the ellipse (rz cos a, rx sin a), the outward normal lies along (cos a /
                     // rz, sin a / rx), which stays square to the band even when the radii differ.
                     var outward = (right * Mathf.Cos(a) / rz + fwd * Mathf.Sin(a) / rx).normalized;
-                    var wrap = Vector3.up * 0.03f; // half the band's width
-                    var next = clearReach + along - wrap;
-                    // next is the band's lower edge and prev its upper edge, 0.06 m apart.
-                    var prev = clearReach + along + wrap;
+                    var halfWidth = Vector3.up * 0.03f; // half the band's width
+                    var lower = axisPoint + along - halfWidth;
+                    // The two edges are 0.06 m apart.
+                    var upper = axisPoint + along + halfWidth;
                     // Into the attachment point's own space.
-                    verts.Add(parent.InverseTransformPoint(next));
-                    verts.Add(parent.InverseTransformPoint(prev));
+                    verts.Add(parent.InverseTransformPoint(lower));
+                    verts.Add(parent.InverseTransformPoint(upper));
                     // The inside face reuses the same positions with flipped normals.
-                    var inverser = parent.InverseTransformDirection(pass == 0 ? outward : -outward);
-                    normals.Add(inverser);
-                    normals.Add(inverser);
+                    var normal = parent.InverseTransformDirection(pass == 0 ? outward : -outward);
+                    normals.Add(normal);
+                    normals.Add(normal);
                 }
                 for (int i = 0; i < 220; i++)
                 {
@@ -1569,14 +1569,14 @@ namespace LimbusCompanyItems
             mesh.SetVertices(verts);
             mesh.SetNormals(normals);
             mesh.SetTriangles(tris, 0);
-            var cloth = new Vector2[verts.Count];
-            for (int i = 0; i < cloth.Length; i++)
+            var uv = new Vector2[verts.Count];
+            for (int i = 0; i < uv.Length; i++)
             {
                 // Every vertex samples the same spot, so the band shows the single-pixel ribbon
                 // colour throughout.
-                cloth[i] = new Vector2(0.5f, 0.5f); // the band's own - pink the whole way round
+                uv[i] = new Vector2(0.5f, 0.5f); // the band's own - pink the whole way round
             }
-            mesh.uv = cloth;
+            mesh.uv = uv;
             mesh.RecalculateBounds();
             var go = new GameObject("Pink Shoes Ribbon");
             // worldPositionStays is false, leaving an identity local transform, so the

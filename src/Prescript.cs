@@ -74,7 +74,7 @@ internal class Prescript : MonoBehaviour
         // how it sits in your hand comes from a valuable that sits in a hand right
         var go = Loot.CloneValuable(
             new[] { Loot.SolidSmall, Loot.Small[0] },
-            LootName, out var pack, out var shaped);
+            LootName, out var baseMat, out var box);
 
         // a model child, so the physics collider and the mesh can be scaled apart
         var model = new GameObject("Beeper Model") { layer = go.layer };
@@ -85,38 +85,38 @@ internal class Prescript : MonoBehaviour
 
         var mesh = Assets.LoadMesh(Mesh);
         model.AddComponent<MeshFilter>().sharedMesh = mesh;
-        var loaded = Assets.MakeMaterial(pack, DisplayName,
+        var bodyMat = Assets.MakeMaterial(baseMat, DisplayName,
             Assets.LoadTexture("prescriptbeeper_albedo"), 0.45f);
         // Only a shader that has this property gets the zero value; any other material is left as
         // made.
-        if (loaded.HasProperty("_FresnelAmount")) loaded.SetFloat("_FresnelAmount", 0f); // the neutral rim
-        model.AddComponent<MeshRenderer>().sharedMaterial = loaded;
+        if (bodyMat.HasProperty("_FresnelAmount")) bodyMat.SetFloat("_FresnelAmount", 0f); // the neutral rim
+        model.AddComponent<MeshRenderer>().sharedMaterial = bodyMat;
 
         // the screen, on its own child; it lights itself
         var screen = new GameObject("Beeper Screen") { layer = go.layer };
         screen.transform.SetParent(model.transform, false);
         screen.AddComponent<MeshFilter>().sharedMesh = Assets.LoadMesh("prescriptbeeper_screen");
-        var lit = Assets.LoadTexture("prescriptbeeper_screen_albedo");
-        var mirror = Assets.MakeMaterial(pack, "Great Magicked Beeper screen", lit, 0.6f);
-        if (mirror.HasProperty("_FresnelAmount")) mirror.SetFloat("_FresnelAmount", 0f);
+        var screenTex = Assets.LoadTexture("prescriptbeeper_screen_albedo");
+        var screenMat = Assets.MakeMaterial(baseMat, "Great Magicked Beeper screen", screenTex, 0.6f);
+        if (screenMat.HasProperty("_FresnelAmount")) screenMat.SetFloat("_FresnelAmount", 0f);
         // the emission texture goes under whichever of the two names the shader has
         foreach (var emissive in new[] { "_EmissionTexture", "_EmissionMap" })
-            if (mirror.HasProperty(emissive)) mirror.SetTexture(emissive, lit);
+            if (screenMat.HasProperty(emissive)) screenMat.SetTexture(emissive, screenTex);
         // an emission colour and the keyword, or the emission texture is not used at all
-        if (mirror.HasProperty("_EmissionColor")) mirror.SetColor("_EmissionColor", Color.white * 1.4f);
-        mirror.EnableKeyword("_EMISSION");
-        screen.AddComponent<MeshRenderer>().sharedMaterial = mirror;
+        if (screenMat.HasProperty("_EmissionColor")) screenMat.SetColor("_EmissionColor", Color.white * 1.4f);
+        screenMat.EnableKeyword("_EMISSION");
+        screen.AddComponent<MeshRenderer>().sharedMaterial = screenMat;
 
         // the clip, with its faux copper
         var clip = new GameObject("Beeper Clip") { layer = go.layer };
         clip.transform.SetParent(model.transform, false);
         var clipMesh = Assets.LoadMesh("prescriptbeeper_clip");
         clip.AddComponent<MeshFilter>().sharedMesh = clipMesh;
-        var faux = Assets.MakeMaterial(pack, "Great Magicked Beeper clip",
+        var clipMat = Assets.MakeMaterial(baseMat, "Great Magicked Beeper clip",
             Assets.LoadTexture("prescriptbeeper_clip_albedo"), 0.75f);
         // Half metallic, and only when the shader has that property.
-        if (faux.HasProperty("_Metallic")) faux.SetFloat("_Metallic", 0.5f);
-        clip.AddComponent<MeshRenderer>().sharedMaterial = faux;
+        if (clipMat.HasProperty("_Metallic")) clipMat.SetFloat("_Metallic", 0.5f);
+        clip.AddComponent<MeshRenderer>().sharedMaterial = clipMat;
 
         // the text the game shows over it, SemiWorldText
         go.AddComponent<SemiWorldText>().widthMultiplier = 2.5f;
@@ -128,7 +128,7 @@ internal class Prescript : MonoBehaviour
         // Centre and size are both multiplied by ModelScale, because the model child is scaled but
         // the collider sits on the root. A mesh 0.1 tall becomes a box about 0.208 tall.
         body = new Bounds(body.center * ModelScale, body.size * ModelScale);
-        Loot.FitBox(shaped, body);
+        Loot.FitBox(box, body);
 
         Loot.SetValue(go, ValuableVolume.Type.Small,
             Plugin.PrescriptValueMin.Value, Plugin.PrescriptValueMax.Value, DisplayName);
@@ -440,20 +440,20 @@ internal class Prescript : MonoBehaviour
         float f = met ? Win : Lose;
         // Both worths use the same factor and are rounded to whole dollars: 1,234 fulfilled gives
         // 1,727.6, which rounds to 1,728.
-        float is_ = Mathf.Round(vo.dollarValueCurrent * f);
-        float was = Mathf.Round(vo.dollarValueOriginal * f);
+        float current = Mathf.Round(vo.dollarValueCurrent * f);
+        float original = Mathf.Round(vo.dollarValueOriginal * f);
 
         // The host works out the new values once and sends them, so every client sets the same
         // numbers rather than multiplying on its own.
         if (SemiFunc.IsMultiplayer() && view)
-            view.RPC("PrescriptEndRPC", RpcTarget.All, serial, met, is_, was);
+            view.RPC("PrescriptEndRPC", RpcTarget.All, serial, met, current, original);
         else
-            PrescriptEndRPC(serial, met, is_, was);
+            PrescriptEndRPC(serial, met, current, original);
 
         // Only the host runs Resolve, so only the host's nextAt matters. The next prescript waits
         // 30 to 60 seconds.
         nextAt = Time.time + UnityEngine.Random.Range(30f, 60f); // the wait before the next one
-        Plugin.Log.LogDebug($"{DisplayName}: {(met ? "fulfilled" : "not fulfilled")}, now worth ${is_:0}.");
+        Plugin.Log.LogDebug($"{DisplayName}: {(met ? "fulfilled" : "not fulfilled")}, now worth ${current:0}.");
     }
 
     [PunRPC]
@@ -666,8 +666,8 @@ internal class Prescript : MonoBehaviour
                     // Only a drone whose magnet is on, holding an enemy object within Near, and
                     // carrying the zero-gravity component passes.
                     if (!d.magnetActive) continue;
-                    var pv = d.magnetTargetPhysGrabObject;
-                    if (pv && pv.isEnemy && NearMe(pv.centerPoint) &&
+                    var po = d.magnetTargetPhysGrabObject;
+                    if (po && po.isEnemy && NearMe(po.centerPoint) &&
                         d.GetComponent<ItemDroneZeroGravity>())
                     { Resolve(true); return; }
                 }
@@ -711,13 +711,13 @@ internal class Prescript : MonoBehaviour
                 if (kind == K.DuckAt && px && NearMe(px))
                     foreach (var kv in releasedAt)
                     {
-                        var pv = kv.Key;
+                        var po = kv.Key;
                         // Needs a duck let go within the last 3 s whose last holder was not x,
                         // centred within 1.3 of a point 0.9 above x's position.
-                        if (pv && Time.time - kv.Value <= 3f
-                            && pv.GetComponent<ItemRubberDuck>() // ONLY a duck
-                            && (!holder.TryGetValue(pv, out var h) || h != px)
-                            && Vector3.Distance(pv.centerPoint, AvatarPos(px) + Vector3.up * 0.9f) < 1.3f)
+                        if (po && Time.time - kv.Value <= 3f
+                            && po.GetComponent<ItemRubberDuck>() // ONLY a duck
+                            && (!holder.TryGetValue(po, out var h) || h != px)
+                            && Vector3.Distance(po.centerPoint, AvatarPos(px) + Vector3.up * 0.9f) < 1.3f)
                         { Resolve(true); return; }
                     }
                 break;
@@ -863,23 +863,23 @@ internal class Prescript : MonoBehaviour
     {
         // Counts only a valuable that lost some worth; the beeper's own damage is excluded below.
         if (valueLost <= 0f || !d || !d.isValuable) return;
-        var pv = d.GetComponent<PhysGrabObject>(); if (!pv) return;
+        var po = d.GetComponent<PhysGrabObject>(); if (!po) return;
         // The hit is marked, not judged: HostCheck waits a second to see whether it broke.
         foreach (var o in HostActive())
-            if (o.kind == K.DamageValuable && o.grab && pv != o.grab
-                && o.NearMe(pv.centerPoint)) { o.damaged = pv; o.damagedAt = Time.time; }
+            if (o.kind == K.DamageValuable && o.grab && po != o.grab
+                && o.NearMe(po.centerPoint)) { o.damaged = po; o.damagedAt = Time.time; }
     }
 
     // `valueBefore` is the worth the valuable had before it was smashed, read in the Prefix below
     internal static void Destroyed(PhysGrabObjectImpactDetector d, float valueBefore)
     {
         if (!d || !d.isValuable) return;
-        var pv = d.GetComponent<PhysGrabObject>(); if (!pv) return;
+        var po = d.GetComponent<PhysGrabObject>(); if (!po) return;
 
         // Any destroyed valuable near the beeper, other than the beeper itself, fulfils
         // BreakValuable. BreakRich also needs more than $10,000 before the smash.
         foreach (var o in HostActive())
-            if (pv != o.grab && o.NearMe(pv.centerPoint)
+            if (po != o.grab && o.NearMe(po.centerPoint)
                 && (o.kind == K.BreakValuable || (o.kind == K.BreakRich && valueBefore > 10000f)))
                 o.Resolve(true);
     }
@@ -932,8 +932,8 @@ internal class Prescript : MonoBehaviour
         foreach (var mi in Scan<ItemMelee>())
             if (named == null || mi.name.Contains(named))
             {
-                var pv = mi.GetComponent<PhysGrabObject>();
-                if (pv && pv.playerGrabbing.Count > 0 && Vector3.Distance(pv.centerPoint, at) < 4f)
+                var po = mi.GetComponent<PhysGrabObject>();
+                if (po && po.playerGrabbing.Count > 0 && Vector3.Distance(po.centerPoint, at) < 4f)
                     return true;
             }
         return false;
@@ -967,12 +967,12 @@ internal class Prescript : MonoBehaviour
         lastGrenadePos = gr.transform.position;
         // Only a grenade whose object name contains Stun goes on to the named-player check.
         if (!gr.name.Contains("Stun")) return;
-        var pv = gr.GetComponent<PhysGrabObject>();
+        var po = gr.GetComponent<PhysGrabObject>();
         // x must be near the beeper, must not be the grenade's last grabber, and must be within 4
         // of the blast.
         foreach (var o in HostActive())
             if (o.kind == K.StunGrenadeAt && o.px && o.NearMe(o.px)
-                && (pv ? pv.lastPlayerGrabbing : null) != o.px
+                && (po ? po.lastPlayerGrabbing : null) != o.px
                 && Vector3.Distance(gr.transform.position, AvatarPos(o.px)) < 4f)
                 o.Resolve(true);
     }
